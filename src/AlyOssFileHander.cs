@@ -1,0 +1,11 @@
+using System.Net.Http;
+
+namespace MIVOVEX.DllDelphiCall
+{
+    public class AlyOssFileHander
+    {
+        public AlyOssFileHander()
+        {
+        }
+    }
+}
