@@ -82,7 +82,7 @@ namespace MIVOVEX.DllDelphiCall
                         };
                         client = new HttpClient(handler);
                         client.Timeout = TimeSpan.FromSeconds(40);                     
-                         client.BaseAddress = new Uri(purl);
+                         client.BaseAddress = new Uri(Environment.GetEnvironmentVariable("MIVOVEX_CLOUDPRINT_URL") ?? purl);
 
                         client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     }
