@@ -91,7 +91,7 @@ namespace MIVOVEX.Stubs
                         int pageidx = int.Parse(req.QueryString["pageidx"]), pagesize = int.Parse(req.QueryString["pagesize"]);
                         Reply(ctx, 200, "", templates.Values
                             .Where(t => (string)t["appversion"] == req.QueryString["pristyversion"] && (string)t["appname"] == req.QueryString["procategory"])
-                            .Skip((pageidx - 1) * pagesize).Take(pagesize));
+                            .OrderBy(t => int.Parse((string)t["tempid"])).Skip((pageidx - 1) * pagesize).Take(pagesize));
                         return;
                     case "GET /v2.3/PriCofig/YuAcsConfig":
                         string keyId = Guid.NewGuid().ToString("N");
