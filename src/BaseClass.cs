@@ -180,6 +180,7 @@ namespace MIVOVEX.DllDelphiCall
                 {
                     userpwd = DEncrypt.Decrypt(IniReadValue("SysSet", "UserPwd", configpath));
                     username = IniReadValue("SysSet", "UserName", configpath);
+                    wxopenid = "";
                 }
                 else
                 {
@@ -231,7 +232,7 @@ namespace MIVOVEX.DllDelphiCall
         {
             try
             {
-                TimeSpan cha = (DateTime.Now - TimeZoneInfo.ConvertTimeToUtc(new System.DateTime(1970, 1, 1)).ToLocalTime());
+                TimeSpan cha = (DateTime.UtcNow - new System.DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc));
                 long t = (long)cha.TotalSeconds;
                 return t.ToString();
             }

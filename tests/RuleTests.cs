@@ -34,7 +34,6 @@ namespace MIVOVEX.DllDelphiCall.Tests
         [Fact]
         public void Jobs_refuse_when_nobody_is_logged_in()
         {
-            BaseClass.wxopenid = null;
             StandIns.StartClient(StandIns.LoggedOut);
             var ex = Assert.Throws<Exception>(() => hs.PrintListServices(l => { }));
             Assert.Equal("检测到云打印未登录状态.", ex.Message);
@@ -68,6 +67,24 @@ namespace MIVOVEX.DllDelphiCall.Tests
             string expected = BaseClass.QuSig("demo@example.com", "secret123".GetMD5Hash().GetMD5Hash(), Header(client, "Time"), Header(client, "Random"));
             Assert.Equal(expected, Header(client, "Sig"));
             Assert.Equal("demo@example.com", Header(client, "UserName"));
+        }
+
+        [Fact]
+        public void DefaltHeaders_stamps_Unix_time_in_any_time_zone()
+        {
+            string tz = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Shanghai");
+            TimeZoneInfo.ClearCachedData();
+            try
+            {
+                long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                Assert.InRange(long.Parse(BaseClass.GetTimeStamp()), now, now + 5);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("TZ", tz);
+                TimeZoneInfo.ClearCachedData();
+            }
         }
 
         [Fact]
