@@ -297,10 +297,10 @@ namespace MIVOVEX.DllDelphiCall
                 {
                     throw new Exception(response.ReasonPhrase);
                 }
-                var stycountRsult = response.Content.ReadAsAsync<ResultModel>().Result;
-                if (stycountRsult.Code != 200)
+                var res = response.Content.ReadAsAsync<ResultModel>().Result;
+                if (res.Code != 200)
                 {
-                    throw new Exception(stycountRsult.Msg);
+                    throw new Exception(res.Msg);
                 }
 
             }
@@ -340,12 +340,12 @@ namespace MIVOVEX.DllDelphiCall
                 {
                     throw new Exception(response.ReasonPhrase);
                 }
-                var stycountRsult = response.Content.ReadAsAsync<ResultModel>().Result;
-                if (stycountRsult.Code != 200)
+                var res = response.Content.ReadAsAsync<ResultModel>().Result;
+                if (res.Code != 200)
                 {
-                    throw new Exception(stycountRsult.Msg);
+                    throw new Exception(res.Msg);
                 }
-                act(JsonConvert.SerializeObject(stycountRsult.Data));
+                act(JsonConvert.SerializeObject(res.Data));
             }
             catch (Exception ex)
             {
@@ -384,12 +384,12 @@ namespace MIVOVEX.DllDelphiCall
                 {
                     throw new Exception(response.ReasonPhrase);
                 }
-                var stycountRsult = response.Content.ReadAsAsync<ResultModel>().Result;
-                if (stycountRsult.Code != 200)
+                var res = response.Content.ReadAsAsync<ResultModel>().Result;
+                if (res.Code != 200)
                 {
-                    throw new Exception(stycountRsult.Msg);
+                    throw new Exception(res.Msg);
                 }
-                act(JsonConvert.DeserializeObject<FileConfigeModel>(stycountRsult.Data.ToString()));
+                act(JsonConvert.DeserializeObject<FileConfigeModel>(res.Data.ToString()));
             }
             catch (Exception ex)
             {
@@ -432,12 +432,12 @@ namespace MIVOVEX.DllDelphiCall
                 {
                     throw new Exception(response.ReasonPhrase);
                 }
-                var stycountRsult = response.Content.ReadAsAsync<ResultModel>().Result;
-                if (stycountRsult.Code != 200)
+                var res = response.Content.ReadAsAsync<ResultModel>().Result;
+                if (res.Code != 200)
                 {
-                    throw new Exception(stycountRsult.Msg);
+                    throw new Exception(res.Msg);
                 }
-                act(JsonConvert.SerializeObject(stycountRsult.Data));
+                act(JsonConvert.SerializeObject(res.Data));
             }
 
             catch (Exception ex)
