@@ -217,7 +217,7 @@ namespace MIVOVEX.DllDelphiCall
         private string IniReadValue(string Section, string Key, string path)
         {
             StringBuilder temp = new StringBuilder(500);
-            int i = GetPrivateProfileString(Section, Key, "", temp, 500, path);
+            GetPrivateProfileString(Section, Key, "", temp, 500, path);
             return temp.ToString();
 
         }

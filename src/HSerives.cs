@@ -377,7 +377,7 @@ namespace MIVOVEX.DllDelphiCall
                     throw new Exception(msg);
                 }
                 ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(ValidateServerCertificate);
-                var request = _Client.GetAsync($"PriCofig/YuAcsConfig");
+                var request = _Client.GetAsync("PriCofig/YuAcsConfig");
                 var response = request.Result;
                 var endResult = response.Content.ReadAsStringAsync().Result;
                 if (string.IsNullOrWhiteSpace(endResult) || endResult.Contains("<HTML>"))
@@ -425,7 +425,7 @@ namespace MIVOVEX.DllDelphiCall
                 var json = JsonConvert.SerializeObject(bicimage);
                 HttpContent data = new StringContent(json);
                 data.Headers.ContentType = new MediaTypeHeaderValue("application/json");
-                var request = _Client.PostAsync($"PriCofig/YuImageUrlConfig", data);
+                var request = _Client.PostAsync("PriCofig/YuImageUrlConfig", data);
                 var response = request.Result;
                 var endResult = response.Content.ReadAsStringAsync().Result;
                 if (string.IsNullOrWhiteSpace(endResult) || endResult.Contains("<HTML>"))
@@ -470,20 +470,20 @@ namespace MIVOVEX.DllDelphiCall
                     throw new Exception("图片路径" + it.ImagePath + "不存在!");
 
                 if (!File.Exists(it.ImagePath))
-                    throw new Exception($"文件 " + it.ImagePath + " 不存在，上传失败");
+                    throw new Exception("文件 " + it.ImagePath + " 不存在，上传失败");
 
-                string objneName = Guid.NewGuid().ToString("N")?? "";
+                string objectName = Guid.NewGuid().ToString("N");
 
                 string exname = System.IO.Path.GetExtension(it.ImagePath);
 
-                OssHandle.UpLoadFiles(it.ImagePath, objneName, fm.ServicePath, false, fm.BucketName, fm.EndPoint, fm.AccessKeyId, fm.AccessKeySecret,
+                OssHandle.UpLoadFiles(it.ImagePath, objectName, fm.ServicePath, false, fm.BucketName, fm.EndPoint, fm.AccessKeyId, fm.AccessKeySecret,
                 fm.SecurityToken,  (double d1, double d2) =>
                 {
                 }, null);
 
-                string patth = fm.ServicePath + HttpUtility.UrlEncode(objneName) + exname;
+                string objectKey = fm.ServicePath + HttpUtility.UrlEncode(objectName) + exname;
 
-                it.ImagePath = "http://cprint-files.example/" + patth;
+                it.ImagePath = "http://cprint-files.example/" + objectKey;
 
             });
 
